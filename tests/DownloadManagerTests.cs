@@ -129,7 +129,7 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public void ABadGatewayIsRetried()
+        public void ABadGatewayIsRetriedAndLeavesOnlyTheInstalledFile()
         {
             Server.Files["files/readme.txt"] = Readme;
             Server.FailFirst["files/readme.txt"] = 1;
@@ -138,6 +138,7 @@ namespace Updater.Tests
 
             Assert.Null(run.Error);
             Assert.Equal(1, run.Manager.CurrentFile.Attempt);
+            Assert.Equal(new[] { Path.Combine(Game, "readme.txt") }, Directory.GetFiles(Game));
             Assert.Equal(Readme, File.ReadAllBytes(Path.Combine(Game, "readme.txt")));
         }
     }

@@ -162,6 +162,7 @@ namespace Updater.Modules
                     {
                         if (CurrentFile.Attempt < 5)
                         {
+                            File.Delete(CurrentFile.Path);
                             CurrentFile.Attempt++;
                             AddQueue(CurrentFile);
                             DownloadFile();
