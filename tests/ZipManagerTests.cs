@@ -41,10 +41,11 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public async Task CompressesAndDecompressesInTheBackground()
+        public async Task CompressesAndDecompressesIntoGivenFoldersInTheBackground()
         {
             string file = Path.Combine(Folder, "a.txt");
             string packed = Path.Combine(Folder, "packed");
+            string unpacked = Path.Combine(Folder, "unpacked");
             File.WriteAllBytes(file, Original);
 
             var zip = new ZipManager();
@@ -54,10 +55,11 @@ namespace Updater.Tests
 
             zip = new ZipManager();
             var decompressed = Completed(zip);
-            zip.DecompressFile(Path.Combine(packed, "a.txt.min"));
+            zip.DecompressFile(Path.Combine(packed, "a.txt.min"), unpacked);
             Assert.Null((await decompressed).Error);
 
-            Assert.Equal(Original, File.ReadAllBytes(Path.Combine(packed, "a.txt")));
+            Assert.Equal(Original, File.ReadAllBytes(Path.Combine(unpacked, "a.txt")));
+            Assert.True(File.Exists(Path.Combine(packed, "a.txt.min")));
         }
     }
 }

@@ -180,9 +180,10 @@ namespace Updater.Modules
             FileInfo fileToDecompress = new FileInfo(CurrentFile);
             if (CurrentDirectory == null) CurrentDirectory = fileToDecompress.DirectoryName;
             if (!Directory.Exists(CurrentDirectory)) Directory.CreateDirectory(CurrentDirectory);
+            String decompressedFile = Path.Combine(CurrentDirectory, fileToDecompress.Name);
             using (MemoryStream originalFileStream = new MemoryStream(File.ReadAllBytes(CurrentFile)))
             {
-                using (FileStream decompressedFileStream = File.Create(CurrentFile))
+                using (FileStream decompressedFileStream = File.Create(decompressedFile))
                 {
                     using (GZipStream decompressionStream = new GZipStream(originalFileStream, CompressionMode.Decompress))
                     {
@@ -207,10 +208,10 @@ namespace Updater.Modules
                     }
                 }
             }
-            if (CurrentFile.Contains(Extension))
+            if (decompressedFile.Contains(Extension))
             {
-                String fileName = CurrentFile.Replace(Extension, "");
-                File.Move(CurrentFile, fileName);
+                String fileName = decompressedFile.Replace(Extension, "");
+                File.Move(decompressedFile, fileName);
             }
         }
 
