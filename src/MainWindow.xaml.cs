@@ -78,7 +78,7 @@ namespace Updater
                         // Loop catalogs (all the files)
                         foreach (var item in catalogs.Value)
                         {
-                            string path = CombineInside(Global.Path, item.Name);
+                            string path = CombineInside(item.Type == FiletType.FOLDER ? CombineInside(Global.Path, item.Folder) : Global.Path, item.Name);
                             string checksum = Download.GetMD5Checksum(path);
 
                             // Add to queue if the checksum is not the same
