@@ -17,7 +17,8 @@ namespace Updater.Tests
 {
     public class DownloadManagerTests : IDisposable
     {
-        private readonly string Game = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        /* ".min" in the game folder's name is not the extension of a compressed download */
+        private readonly string Game = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".mine")).FullName;
 
         private readonly PatchServer Server = new PatchServer();
 
@@ -140,6 +141,32 @@ namespace Updater.Tests
             Assert.Equal(1, run.Manager.CurrentFile.Attempt);
             Assert.Equal(new[] { Path.Combine(Game, "readme.txt") }, Directory.GetFiles(Game));
             Assert.Equal(Readme, File.ReadAllBytes(Path.Combine(Game, "readme.txt")));
+        }
+
+        [Fact]
+        public void AbortOnTheUpdatersOwnFileStopsTheQueueAndTheCompletion()
+        {
+            Server.Files["files/Updater.exe"] = Readme;
+            Server.Files["files/readme.txt"] = Readme;
+            var Download = new DownloadManager(Game);
+            var aborted = new ManualResetEventSlim();
+            var wentOn = new ManualResetEventSlim();
+            Download.onDownloadFileCompleted += (s, e) =>
+            {
+                if (e.Details.Name != "Updater.exe")
+                    wentOn.Set();
+                Download.Abort(); // as MainWindow does before it restarts the new Updater.exe
+                aborted.Set();
+            };
+            Download.onDownloadCompleted += (s, e) => wentOn.Set();
+
+            Global.Url = Server.Url;
+            Download.AddQueue(new FileDetails { Name = "Updater.exe", Link = "files/Updater.exe", Lenght = Readme.Length });
+            Download.AddQueue(new FileDetails { Name = "readme.txt", Link = "files/readme.txt", Lenght = Readme.Length });
+            Download.DownloadFile();
+
+            Assert.True(aborted.Wait(TimeSpan.FromSeconds(30)), "The updater's own file was not downloaded.");
+            Assert.False(wentOn.Wait(TimeSpan.FromSeconds(2)), "The update went on after the abort.");
         }
     }
 }

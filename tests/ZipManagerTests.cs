@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Updater.Modules;
 using Xunit;
@@ -22,15 +23,38 @@ namespace Updater.Tests
         [Fact]
         public void CompressesAndDecompressesInPlaceOnTheCallingThread()
         {
-            string file = Path.Combine(Folder, "a.txt");
+            /* ".min" in a folder's name is no extension, and the decompressed file replaces the installed one */
+            string file = Path.Combine(Directory.CreateDirectory(Path.Combine(Folder, "game.mine")).FullName, "a.txt");
             File.WriteAllBytes(file, Original);
 
             new ZipManager().CompressFileAsync(file);
-            File.Delete(file);
+            File.WriteAllText(file, "installed");
             new ZipManager().DecompressFileAsync(file + ".min");
 
             Assert.Equal(Original, File.ReadAllBytes(file));
             Assert.False(File.Exists(file + ".min"));
+        }
+
+        [Fact]
+        public void OneInstanceTakesFilesInARowEachInItsOwnFolder()
+        {
+            string[] files = new[] { "a", "b", "c" }.Select(n => Path.Combine(Directory.CreateDirectory(Path.Combine(Folder, n)).FullName, n + ".txt")).ToArray();
+            var zip = new ZipManager();
+            foreach (string file in files)
+            {
+                File.WriteAllBytes(file, Original);
+                zip.CompressFileAsync(file);
+                File.Delete(file);
+            }
+
+            var completed = new CountdownEvent(files.Length);
+            zip.onCompleted += (s, e) => { if (e.Error == null) completed.Signal(); };
+            foreach (string file in files)
+                zip.DecompressFile(file + ".min");
+
+            Assert.True(completed.Wait(TimeSpan.FromSeconds(10)), "A file failed to decompress.");
+            foreach (string file in files)
+                Assert.Equal(Original, File.ReadAllBytes(file));
         }
 
         private static Task<RunWorkerCompletedEventArgs> Completed(ZipManager zip)

@@ -70,10 +70,12 @@ namespace Updater.Modules
         /* Methods */
 
         /// <summary>
-        /// Signal that the current download is aborted.
+        /// Abort the download: empty the queue, signal no completion, and signal the abort.
         /// </summary>
         public void Abort()
         {
+            DownloadQueue.Clear();
+            onDownloadCompleted = null;
             onDownloadAborted?.Invoke(this, new EventArgs());
         }
 
@@ -149,6 +151,7 @@ namespace Updater.Modules
 
         private void DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             TotalBytesReceived += CurrentFile.Lenght;
 
             if (e.Cancelled || e.Error != null)
@@ -215,7 +218,8 @@ namespace Updater.Modules
             }
             else
             {
-                CurrentFile.Path = CurrentFile.Path.Replace(".min", "");
+                if (Path.GetExtension(CurrentFile.Path) == ".min")
+                    CurrentFile.Path = Path.ChangeExtension(CurrentFile.Path, null);
                 CompletedFile();
             }
         }

@@ -29,6 +29,7 @@ namespace Updater.Modules
         {
             DoWorkEventArgs e = new DoWorkEventArgs(new object());
             CurrentFile = fileToCompress;
+            CurrentDirectory = null;
             Compress(this, e);
         }
 
@@ -52,6 +53,7 @@ namespace Updater.Modules
         public void CompressFile(string fileToCompress)
         {
             CurrentFile = fileToCompress;
+            CurrentDirectory = null;
             CompressFile();
         }
 
@@ -73,7 +75,7 @@ namespace Updater.Modules
         private void CompressFile()
         {
             BackgroundWorker = new BackgroundWorker();
-            BackgroundWorker.DoWork += Compress;
+            BackgroundWorker.DoWork += ((ZipManager)MemberwiseClone()).Compress; // the worker keeps this call's file and folder
             BackgroundWorker.RunWorkerCompleted += CompressCompleted;
             BackgroundWorker.RunWorkerAsync();
         }
@@ -121,6 +123,7 @@ namespace Updater.Modules
         {
             DoWorkEventArgs e = new DoWorkEventArgs(new object());
             CurrentFile = fileToDecompress;
+            CurrentDirectory = null;
             Decompress(this, e);
         }
 
@@ -144,6 +147,7 @@ namespace Updater.Modules
         public void DecompressFile(string fileToDecompress)
         {
             CurrentFile = fileToDecompress;
+            CurrentDirectory = null;
             DecompressFile();
         }
 
@@ -165,7 +169,7 @@ namespace Updater.Modules
         private void DecompressFile()
         {
             BackgroundWorker = new BackgroundWorker();
-            BackgroundWorker.DoWork += Decompress;
+            BackgroundWorker.DoWork += ((ZipManager)MemberwiseClone()).Decompress; // the worker keeps this call's file and folder
             BackgroundWorker.RunWorkerCompleted += DecompressCompleted;
             BackgroundWorker.RunWorkerAsync();
         }
@@ -208,9 +212,10 @@ namespace Updater.Modules
                     }
                 }
             }
-            if (decompressedFile.Contains(Extension))
+            if (fileToDecompress.Extension == Extension)
             {
-                String fileName = decompressedFile.Replace(Extension, "");
+                String fileName = Path.ChangeExtension(decompressedFile, null);
+                File.Delete(fileName);
                 File.Move(decompressedFile, fileName);
             }
         }
