@@ -58,7 +58,6 @@ namespace Updater
                 Download.onDownloadCompleted += Download_onCompleted;
 
                 string PatchJson = string.Empty;
-                string URL = string.Empty;
 
                 /* Check-up updater.json (the updater infomrations) */
 
@@ -152,7 +151,7 @@ namespace Updater
 
         private void Download_onCompleted(object sender, EventArgs e)
         {
-            string Parameter = String.Format("{0}", Guid.NewGuid());
+            string Parameter = Guid.NewGuid().ToString();
 
             // Process launch environment
             if (Global.Env != Enums.Env.Default)
